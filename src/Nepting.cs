@@ -384,8 +384,8 @@ namespace EmulateurTPE
             bool recu = Envoyer(lien, reponse);
             // The PosStatus is awaited only when the response was acknowledged.
             bool acquittee = recu && AttendreCaisse(lien, "PosStatus", 5000);
-            // Bilan is Anomalie when the response was not acknowledged, whatever the login
-            // outcome. A refusal that reached the till is Echec.
+            // Bilan is Ecart when the response was not acknowledged, whatever the login
+            // outcome. A refusal that reached the till is Refus.
             InfoTransaction info = new InfoTransaction
             {
                 Operation = "Login",
@@ -396,8 +396,8 @@ namespace EmulateurTPE
                 ResultatTpe = accepte ? "accepté" : "refusé (code attendu « " + r.CodeCommercant + " »)",
                 Reponse = recu ? "acquittée" + (acquittee ? ", PosStatus reçu" : "") : "non acquittée",
                 Attendu = accepte ? "caisse connectée au TPE" : "erreur de connexion Nepting (code commerçant)",
-                Bilan = !recu ? InfoTransaction.Etat.Anomalie :
-                        accepte ? InfoTransaction.Etat.Conforme : InfoTransaction.Etat.Echec
+                Bilan = !recu ? InfoTransaction.Etat.Ecart :
+                        accepte ? InfoTransaction.Etat.Ok : InfoTransaction.Etat.Refus
             };
             hote.Ecran(EtatEcran.Message, info);
             hote.Enregistrer(info);
@@ -520,8 +520,8 @@ namespace EmulateurTPE
             }
             // transportOk is true only when the final response was sent and acknowledged.
             info.Conclure(decision, transportOk, r.NspCoupure, null);
-            hote.Ecran(decision == Decision.Accepter ? EtatEcran.Autorise :
-                       (decision == Decision.Refuser ? EtatEcran.Refuse : EtatEcran.Annule), info);
+            hote.Ecran(decision == Decision.Accepter ? EtatEcran.Acceptee :
+                       (decision == Decision.Refuser ? EtatEcran.Refus : EtatEcran.Annulee), info);
             hote.Enregistrer(info);
         }
 
@@ -536,7 +536,7 @@ namespace EmulateurTPE
             while (chrono.ElapsedMilliseconds < delai)
             {
                 Decision d = hote.AttendreDecision(200);
-                if (d != Decision.EnAttente) return d;
+                if (d != Decision.Aucun) return d;
                 // A closed link or a stopping server counts as cancellation.
                 if (!Actif || lien.Ferme) return Decision.Annuler;
                 if (lien.TrameEnAttente())

@@ -45,6 +45,31 @@ namespace EmulateurTPE {
         public Reglages Copie() { return (Reglages)MemberwiseClone(); }
     }
 
+    enum Protocole { ConcertV3, NeptingNsp }
+
+    /// <summary>Same order as Pilotage.NomsFormats.</summary>
+    enum FormatReponse {
+        NeptingCourt, NeptingLongDecoupe, NeptingLongLent, Standard, IngenicoSansLongueur, Coupure,
+        AvecAcquittement
+    }
+
+    /// <summary>Aucun: no choice yet.</summary>
+    enum Decision { Aucun, Accepter, Refuser, Annuler }
+
+    enum Genre { Info, Recu, Envoye, Alerte, Erreur }
+
+    enum EtatEcran { Message, Carte, Autorisation, Acceptee, Refus, Annulee }
+
+    /// <summary>La fenêtre vue des serveurs, qui l'appellent depuis leurs propres fils.</summary>
+    interface IHote {
+        void Log(string texte, Genre genre);
+        Reglages LireReglages();
+        void Ecran(EtatEcran etat, InfoTransaction t);
+        void Enregistrer(InfoTransaction t);
+        Decision AttendreDecision(int ms);
+        void Interrompre();
+    }
+
     /// <summary>
     /// Pilotage du comportement du TPE par les centimes du montant que la
     /// caisse envoie. Permet de tester, sur une caisse réelle, la méthode de
