@@ -218,8 +218,9 @@ namespace EmulateurTPE {
                     break;
                 case EtatEcran.Acceptee:
                     lignes.Add("ACCEPTEE");
-                    if (t.Autorisation != null) lignes.Add("No AUTO : " + t.Autorisation);
+                    // The ticket carries the authorisation number itself.
                     if (t.Ticket != null) { lignes.Add(""); lignes.AddRange(t.Ticket); }
+                    else if (t.Autorisation != null) lignes.Add("No AUTO : " + t.Autorisation);
                     break;
                 case EtatEcran.Refus:
                     lignes.Add("REFUSEE");
@@ -248,7 +249,7 @@ namespace EmulateurTPE {
                 ligne.EnsureVisible();
             });
             Log("Historique : " + t.Operation + (t.SansMontant ? "" : " de " + t.MontantTexte)
-                + " — TPE " + t.ResultatTpe + " — réponse " + t.Reponse + " — attendu sur la caisse : "
+                + " — TPE " + t.ResultatTpe + " — " + t.Reponse + " — attendu sur la caisse : "
                 + t.Attendu, t.Bilan == InfoTransaction.Etat.Ecart ? Genre.Alerte : Genre.Info);
         }
 
