@@ -480,12 +480,15 @@ namespace EmulateurTPE
                     "SCHEME", c.Schema, "MASKED_ACCOUNT_IDENTIFIER", c.Pan, "EXPIRATION_DATE", "2029-12-31T00:00:00.000",
                     "AID", c.Aid, "APPLICATION_NAME", c.Appli, "CARD_ISSUER_COUNTRY_CODE", "250");
                 // Réponse à fournir à LastTransaction
-                derniere.Clear();
-                // Only accepted transactions replace this record, so a refusal or cancellation
-                // leaves the previous one for LastTransaction. DERNIER_TYPE is internal and is
-                // filtered out when replaying.
-                foreach (var kv in Nsp.Champs(reponse)) derniere[kv.Key] = kv.Value;
-                derniere["DERNIER_TYPE"] = type;
+                lock (derniere)
+                {
+                    derniere.Clear();
+                    // Only accepted transactions replace this record, so a refusal or cancellation
+                    // leaves the previous one for LastTransaction. DERNIER_TYPE is internal and is
+                    // filtered out when replaying.
+                    foreach (var kv in Nsp.Champs(reponse)) derniere[kv.Key] = kv.Value;
+                    derniere["DERNIER_TYPE"] = type;
+                }
             }
             else
             {
@@ -564,9 +567,13 @@ namespace EmulateurTPE
         private void DerniereTransaction(LienNsp lien, string id)
         {
             Envoyer(lien, Nsp.Charge("MESSAGE_NAME", "PosStatus", "MESSAGE_TYPE", "LastTransaction", "MESSAGE_ID", id, "GLOBAL_STATUS", "1"));
+            // A copy taken under the lock, as another connection's transaction may be refilling
+            // the record.
+            Dictionary<string, string> copie;
+            lock (derniere) copie = new Dictionary<string, string>(derniere);
             // Before any accepted transaction there is nothing to replay, so the answer is
             // GLOBAL_STATUS 2.
-            if (derniere.Count == 0)
+            if (copie.Count == 0)
             {
                 Envoyer(lien, Nsp.Charge("MESSAGE_NAME", "PosResponse", "MESSAGE_TYPE", "LastTransaction", "MESSAGE_ID", id, "GLOBAL_STATUS", "2"));
                 return;
@@ -574,7 +581,7 @@ namespace EmulateurTPE
             List<string> champs = new List<string> { "MESSAGE_NAME", "PosResponse", "MESSAGE_TYPE", "LastTransaction", "MESSAGE_ID", id };
             // The stored fields, including their GLOBAL_STATUS, are replayed under the current
             // MESSAGE_ID.
-            foreach (var kv in derniere)
+            foreach (var kv in copie)
                 if (kv.Key != "MESSAGE_NAME" && kv.Key != "MESSAGE_TYPE" && kv.Key != "MESSAGE_ID" && kv.Key != "DERNIER_TYPE")
                 { champs.Add(kv.Key); champs.Add(kv.Value); }
             Envoyer(lien, Nsp.Charge(champs.ToArray()));
