@@ -697,14 +697,14 @@ namespace EmulateurTPE {
                         hote.Log("⚠ " + bilan, Genre.Alerte);
                         return false;
                     }
-                    if (r == 0x06) {
+                    if (r == ACK) {
                         ack = true;
                         hote.Log("← ACK (06) de la caisse", Genre.Recu);
                         // break skips the increment, so essai keeps the try that got the ACK, as
                         // reported in bilan.
                         break;
                     } else {
-                        if (r == 0x05) hote.Log("← ENQ (05) de la caisse (ignoré)", Genre.Recu);
+                        if (r == ENQ) hote.Log("← ENQ (05) de la caisse (ignoré)", Genre.Recu);
                         s.Send(new byte[] { EOT });
                         hote.Log("→ EOT (04) : pas d'ACK de la caisse"
                             + (r >= 0 ? " (reçu " + r.ToString("X2") + ")" : ""), Genre.Alerte);
@@ -741,8 +741,8 @@ namespace EmulateurTPE {
                             hote.Log("⚠ " + bilan, Genre.Alerte);
                             return false;
                         }
-                        ok = (r == 0x06);
-                        if (r == 0x15) hote.Log("← NAK : bloc " + (b + 1) + " renvoyé", Genre.Alerte);
+                        ok = (r == ACK);
+                        if (r == NAK) hote.Log("← NAK : bloc " + (b + 1) + " renvoyé", Genre.Alerte);
                     }
                     hote.Log("→ Bloc " + (b + 1) + "/" + nbBlocs + " (" + n + " octets, "
                         + (b == nbBlocs - 1 ? "ETX" : "ETB") + ") " + (ok ? "acquitté" : "NON acquitté"),
@@ -778,7 +778,7 @@ namespace EmulateurTPE {
             // An ACK or NAK anywhere in the read wins, so a stray byte before it does not hide it.
             // Otherwise the first byte comes back.
             for (int i = 0; i < n; i++)
-                if (rec[i] == 0x06 || rec[i] == 0x15) return rec[i];
+                if (rec[i] == ACK || rec[i] == NAK) return rec[i];
             return rec[0];
         }
 
