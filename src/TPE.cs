@@ -369,7 +369,7 @@ namespace EmulateurTPE {
 
         public static string Acceptee(string ca, long montant, string cd, string ce,
                                       CarteSimulee carte, string autorisation, bool longue) {
-            string valeur = "CZ0040320CJ012334753521335"
+            string valeur = "CZ0040320CJ" + CjTpe
                     + Tlv("AE", "10")
                     + Tlv("CA", ca)
                     + Tlv("CB", montant.ToString("00000000"))
@@ -399,7 +399,7 @@ namespace EmulateurTPE {
         /// The amount is echoed back as received from the till, not reformatted as in Acceptee.
         /// </summary>
         public static string Refus(string ca, string cbBrut, string cd, string ce, bool annule) {
-            return "CZ0040320CJ012334753521335"
+            return "CZ0040320CJ" + CjTpe
                 + Tlv("AE", "01")
                 + Tlv("AF", annule ? "11" : "04")
                 + Tlv("CA", ca)
@@ -504,7 +504,7 @@ namespace EmulateurTPE {
             // answered in the same framing the request used.
             if (operation == "I" || operation == "P") {
                 // identification / impression : test de connexion — répondre tout de suite
-                string texteConnexion = "CZ0040320CJ012334753521335"
+                string texteConnexion = "CZ0040320CJ" + Concert.CjTpe
                     + Concert.Tlv("AE", "10") + Concert.Tlv("CA", caisse)
                     + Concert.Tlv("CD", operation);
                 byte[] repConnexion = sansLongueur ? Encoding.ASCII.GetBytes(texteConnexion) : Concert.LongueurStandard(texteConnexion);
