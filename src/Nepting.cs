@@ -410,9 +410,9 @@ namespace EmulateurTPE
             long montant;
             // An absent or unreadable AMOUNT leaves montant at 0.
             long.TryParse(Nsp.Valeur(ch, "AMOUNT") ?? "0", out montant);
-            string info04;
-            Reglages r = Pilotage.Appliquer(hote.LireReglages(), montant, out info04);
-            if (info04 != null) hote.Log("   Pilotage par les centimes — " + info04, Genre.Info);
+            string pilotage;
+            Reglages r = Pilotage.Appliquer(hote.LireReglages(), montant, out pilotage);
+            if (pilotage != null) hote.Log("   Pilotage par les centimes — " + pilotage, Genre.Info);
             string jetonRecu = Nsp.Valeur(ch, "TOKEN") ?? "";
             // A token mismatch is only logged, and the transaction goes ahead.
             if (jeton != "" && jetonRecu != "" && jetonRecu != jeton)
@@ -428,7 +428,7 @@ namespace EmulateurTPE
                 FinAuto = DateTime.Now.AddSeconds(r.DelaiCarte),
                 Protocole = Protocole.NeptingNsp,
                 FormatNom = type + (r.NspCoupure ? ", coupure" : ""),
-                Pilotage = info04
+                Pilotage = pilotage
             };
 
             // PosStatus goes out before any card prompt, for every transaction type.
