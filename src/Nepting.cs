@@ -40,7 +40,7 @@ namespace EmulateurTPE
 
         // -- Charge utile ----------------------------------------------------
 
-        public static readonly System.Text.Encoding Latin1 = System.Text.Encoding.GetEncoding(28591);
+        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         /// <summary>Construit la charge utile : suite de couples [CLE]valeur.
         /// Les « / » des valeurs sont doublés.</summary>
