@@ -163,7 +163,7 @@ namespace EmulateurTPE {
         /// Cents to euros in French format, e.g. 7625 gives « 76,25 € ».
         /// </summary>
         public string MontantTexte {
-            get { return ((decimal)Montant / 100m).ToString("#,##0.00",
+            get { return (Montant / 100m).ToString("#,##0.00",
                     CultureInfo.GetCultureInfo("fr-FR")) + " €"; }
         }
 
@@ -210,7 +210,7 @@ namespace EmulateurTPE {
                 t.Autorisation != null ? "No AUTO : " + t.Autorisation : "No AUTO : 000000",
                 "",
                 libelleMontant,
-                "         " + ((decimal)t.Montant / 100m).ToString("0.00",
+                "         " + (t.Montant / 100m).ToString("0.00",
                     CultureInfo.GetCultureInfo("fr-FR")) + " EUR",
                 t.Operation == "Remboursement" ? "CREDIT" : "DEBIT",
                 "",
